@@ -19,4 +19,8 @@ public enum SlackFailureKind
     /// <summary>Slack reported a fault while handling the request. The delivery may or may not
     /// have reached the channel, so retrying can duplicate it (§15.3).</summary>
     Uncertain,
+
+    /// <summary>Slack answered 200 with a body that is not its documented shape, so the delivery
+    /// cannot be counted on. Not retried.</summary>
+    UnreadableAnswer,
 }
