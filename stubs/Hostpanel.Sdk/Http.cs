@@ -65,7 +65,7 @@ public sealed class PluginHttp(TimeProvider time)
         {
             throw new PluginHttpException($"The answer was not read within {timeout}.", exception);
         }
-        catch (IOException exception)
+        catch (Exception exception) when (exception is IOException or HttpRequestException)
         {
             throw new PluginHttpException("The answer could not be read.", exception);
         }
