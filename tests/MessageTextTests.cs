@@ -28,6 +28,8 @@ public sealed class MessageTextTests
 
     [Theory]
     [InlineData("card 4111 1111 1111 1111 due", "card [redacted] due")]
+    // An expiry beside the card does not hide it.
+    [InlineData("card 4111 1111 1111 1111 12 due", "card [redacted] 12 due")]
     [InlineData("card 4111-1111-1111-1112 due", "card 4111-1111-1111-1112 due")]
     [InlineData("order 123456789012 due", "order 123456789012 due")]
     [InlineData("key s3cretvalue and short", "key [redacted] and short")]

@@ -42,7 +42,9 @@ public static class MessageSafety
     ///
     /// <para>The card-number test is the Luhn mod-10 check over the digits of a
     /// run of <see cref="MinCardDigits"/>..<see cref="MaxCardDigits"/> digits,
-    /// whatever formatting presented them.</para>
+    /// whatever formatting presented them. A run that fails whole may hold a card
+    /// beside other digits, such as `4111 1111 1111 1111 12`: its longest part cut
+    /// at a space or hyphen that passes is redacted, and the digits around it stay.</para>
     /// </summary>
     public static string Clean(string body, IEnumerable<string> secrets)
     {
@@ -64,12 +66,32 @@ public static class MessageSafety
         // The pattern admits 13 to 19 digits, and the digit lookarounds keep it from matching
         // inside a longer digit run. If the 200 ms timeout is exceeded, Replace throws
         // RegexMatchTimeoutException out of Clean.
-        cleaned = DigitRun.Replace(cleaned, match =>
-            IsCardNumber(match.Value) ? Redacted : match.Value);
+        cleaned = DigitRun.Replace(cleaned, match => RedactCard(match.Value));
 
         // The cap applies last, so the length change from redaction is counted. Example: a
         // 4010-character result keeps its first 4000 code units.
         return cleaned.Length <= MaxBodyLength ? cleaned : cleaned[..MaxBodyLength];
+    }
+
+    // Redacts the run if it is a card, else its longest part cut at a space or
+    // hyphen that is one, so an expiry or an amount written beside a card
+    // cannot hide it.
+    static string RedactCard(string run)
+    {
+        for (var length = run.Length; length > 0; length--)
+        {
+            for (var start = 0; start + length <= run.Length; start++)
+            {
+                var end = start + length;
+
+                if ((start == 0 || !char.IsAsciiDigit(run[start - 1]))
+                    && (end == run.Length || !char.IsAsciiDigit(run[end]))
+                    && IsCardNumber(run[start..end]))
+                    return run[..start] + Redacted + run[end..];
+            }
+        }
+
+        return run;
     }
 
     // The Luhn check: double every second digit from the right, fold any
