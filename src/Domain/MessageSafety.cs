@@ -78,7 +78,7 @@ public static class MessageSafety
     // cannot hide it.
     static string RedactCard(string run)
     {
-        for (var length = run.Length; length > 0; length--)
+        for (var length = run.Length; length >= MinCardDigits; length--)
         {
             for (var start = 0; start + length <= run.Length; start++)
             {
