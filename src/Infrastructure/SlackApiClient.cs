@@ -6,14 +6,13 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Hostpanel.Sdk.Plugins.Http;
 using Renrelia.Hostpanel.Plugins.Slack.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Slack.Domain;
 using Renrelia.Hostpanel.Plugins.Slack.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.Slack.Domain.Exceptions;
 using Renrelia.Hostpanel.Plugins.Slack.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.Slack.Infrastructure.Dtos;
-
-using PluginHttpException = Hostpanel.Sdk.Plugins.Http.PluginHttpException;
 
 namespace Renrelia.Hostpanel.Plugins.Slack.Infrastructure;
 
@@ -36,11 +35,11 @@ internal sealed class SlackApiClient : ISlackApi
     const string JsonMediaType = "application/json";
 
     readonly HttpClient _http;
-    readonly global::Hostpanel.Sdk.Plugins.Http.PluginHttp _pluginHttp;
+    readonly PluginHttp _pluginHttp;
     readonly SlackClientOptions _options;
     readonly TimeProvider _time;
 
-    public SlackApiClient(HttpClient http, global::Hostpanel.Sdk.Plugins.Http.PluginHttp pluginHttp, SlackClientOptions options, TimeProvider time)
+    public SlackApiClient(HttpClient http, PluginHttp pluginHttp, SlackClientOptions options, TimeProvider time)
     {
         _http = http;
         _pluginHttp = pluginHttp;
@@ -190,7 +189,7 @@ internal sealed class SlackApiClient : ISlackApi
             response = await _pluginHttp.SendAsync(_http, request, SlackEndpoint.Timeout, ct);
             // The host check runs before the body is read, so no body is read from a response it
             // rejects.
-            global::Hostpanel.Sdk.Plugins.Http.PluginHttp.EnsureFinalHost(response, address);
+            PluginHttp.EnsureFinalHost(response, address);
 
             var answer = await _pluginHttp.ReadBoundedAsync(response, SlackEndpoint.MaxAnswerBytes, SlackEndpoint.Timeout, ct);
 
