@@ -178,9 +178,7 @@ public sealed class SlackNotificationPlugin : IPluginEndpoints, IPluginStatus, I
     /// </summary>
     private SlackApiClient CreateClient(SlackClientOptions options)
     {
-        var http = new PluginHttp(_time);
-
-        return new SlackApiClient(_http, http, options, _time);
+        return new SlackApiClient(_http, new PluginHttp(_time), options, _time);
     }
 
     /// <summary>

@@ -250,11 +250,9 @@ internal sealed class SlackApiClient : ISlackApi
     /// </summary>
     static SlackFailureKind KindOf(HttpStatusCode status)
     {
-        var number = (int)status;
-
         // Arms are tried in order, and 429 lies inside the 4xx range, so it must come before that
         // arm. Other 5xx, 3xx and non-200 2xx answers all count as uncertain.
-        return number switch
+        return (int)status switch
         {
             429 => SlackFailureKind.RateLimited,
             503 => SlackFailureKind.Unavailable,

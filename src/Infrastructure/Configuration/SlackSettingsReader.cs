@@ -38,19 +38,19 @@ public sealed class SlackSettingsReader
         // Two filled ways of reaching the channel is an ambiguous configuration,
         // refused rather than guessed between.
         if (webhookUrl is not null && botToken is not null)
-            throw Invalid($"Set either an incoming webhook address or a bot token, not both.");
+            throw Invalid("Set either an incoming webhook address or a bot token, not both.");
 
         // A channel id set alongside a webhook is never read, because only the bot branch looks at
         // it.
         if (botToken is not null)
         {
             if (!SlackIds.IsBotToken(botToken))
-                throw Invalid($"The bot token is not a bot token (xoxb-...).");
+                throw Invalid("The bot token is not a bot token (xoxb-...).");
 
             // A bot token reaches nothing without a channel to post into, and
             // the channel must be an id rather than a name.
             if (channelId is null || !SlackIds.IsChannelId(channelId))
-                throw Invalid($"A bot token needs a channel id such as C0123456789.");
+                throw Invalid("A bot token needs a channel id such as C0123456789.");
 
             // The check above proves channelId non-null here.
             return SlackClientOptions.ForBot(botToken, channelId);
@@ -60,7 +60,7 @@ public sealed class SlackSettingsReader
         {
             // A successful parse with a null result is refused the same as a failed parse.
             if (!SlackWebhookUrls.TryParse(webhookUrl, out var webhook) || webhook is null)
-                throw Invalid($"The incoming webhook address is not an https://hooks.slack.com/services/... address.");
+                throw Invalid("The incoming webhook address is not an https://hooks.slack.com/services/... address.");
 
             return SlackClientOptions.ForWebhook(webhook);
         }
