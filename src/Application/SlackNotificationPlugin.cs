@@ -43,7 +43,7 @@ public sealed class SlackNotificationPlugin : IPluginEndpoints, IPluginStatus, I
     public SlackNotificationPlugin(
         IConfiguration configuration, ILogger<SlackNotificationPlugin> logger,
         IHttpClientFactory httpClientFactory, IPluginStore store)
-        : this(configuration, logger, httpClientFactory.CreateClient("slack"),
+        : this(configuration, logger, httpClientFactory.CreateClient(PluginId),
             TimeProvider.System, store)
     {
     }

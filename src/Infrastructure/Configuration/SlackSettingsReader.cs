@@ -81,7 +81,7 @@ public sealed class SlackSettingsReader
     string? Integration(string key)
     {
         // Example: the key bot_token is read from "integration:slack:bot_token".
-        var value = _configuration[$"integration:slack:{key}"];
+        var value = _configuration[$"integration:{PluginId}:{key}"];
 
         return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     }
