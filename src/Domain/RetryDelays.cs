@@ -42,6 +42,6 @@ public static class RetryDelays
         var computed = TimeSpan.FromTicks(Math.Min(shifted, MaxDelay.Ticks));
 
         // retryAfter only lengthens the wait: retry 1 with 3 s requested waits 3 s.
-        return retryAfter is { } ours && ours > computed ? ours : computed;
+        return retryAfter is { } requested && requested > computed ? requested : computed;
     }
 }
