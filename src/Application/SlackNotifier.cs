@@ -15,7 +15,7 @@ namespace Renrelia.Hostpanel.Plugins.Slack.Application;
 /// <summary>
 /// Delivers one event to Slack: declines what the plan declines, keeps the ledger so an event is
 /// posted once per destination, writes and cleans the text, and retries what Slack says may pass
-/// (F1, ADR-0017).
+/// (ADR-0017).
 /// </summary>
 internal sealed class SlackNotifier
 {

@@ -6,7 +6,7 @@ namespace Renrelia.Hostpanel.Plugins.Slack.Domain;
 
 /// <summary>
 /// The identifiers the ledger keys reduce to, and the pair's one hashing rule
-/// (ADR-0017, C2).
+/// (ADR-0017).
 ///
 /// <para>The pair is joined by a separator before hashing. The destination
 /// never sits in a ledger key as text: a webhook address can carry a path

@@ -5,7 +5,7 @@ namespace Renrelia.Hostpanel.Plugins.Slack.Domain;
 
 /// <summary>
 /// What the channel does with its notifications, decided before it renders or
-/// touches the network (ADR-0016, F4).
+/// touches the network (ADR-0016).
 /// </summary>
 public static class DeliveryPlan
 {

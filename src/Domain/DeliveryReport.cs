@@ -5,7 +5,7 @@ namespace Renrelia.Hostpanel.Plugins.Slack.Domain;
 
 /// <summary>
 /// What the delivery stage made of one sending - the channel-shaped answer the
-/// adapter turns into the framework's (F1).
+/// adapter turns into the framework's.
 /// </summary>
 /// <param name="Outcome">What became of the delivery.</param>
 /// <param name="RetryAfter">The earliest next attempt, when the channel asked to wait.</param>

@@ -14,7 +14,7 @@ public static class DeliveryResults
 
     /// <summary>
     /// One message reports one outcome - there is no per-recipient part to
-    /// attribute (F2).
+    /// attribute.
     /// </summary>
     public static NotificationDeliveryResult Of(DeliveryReport report)
     {

@@ -6,13 +6,13 @@ using System.Text.RegularExpressions;
 namespace Renrelia.Hostpanel.Plugins.Slack.Domain;
 
 /// <summary>
-/// Final redaction of the text about to leave the host (C2, ADR-0016), and the
+/// Final redaction of the text about to leave the host (ADR-0016), and the
 /// size limit Slack enforces. Pure, so both are tested on their own.
 /// </summary>
 public static class MessageSafety
 {
     /// <summary>
-    /// Slack's limit on a message's text - 4000 characters (F4). Measured in
+    /// Slack's limit on a message's text - 4000 characters. Measured in
     /// UTF-16 code units.
     /// </summary>
     public const int MaxBodyLength = 4000;
@@ -36,7 +36,7 @@ public static class MessageSafety
 
     /// <summary>
     /// Removes secrets from the body, then keeps the answer within the
-    /// character limit (ADR-0022 F2, ADR-0025 F7).
+    /// character limit (ADR-0022, ADR-0025).
     ///
     /// <para>Secrets shorter than <see cref="MinSecretLength"/> are skipped.</para>
     ///

@@ -21,7 +21,7 @@ namespace Renrelia.Hostpanel.Plugins.Slack.Infrastructure;
 /// chat.postMessage (ADR-0019).
 ///
 /// Failures are raised with the code in their own vocabulary; the translation
-/// into outcomes and diagnostic reasons belongs to the domain (F1, ADR-0022).
+/// into outcomes and diagnostic reasons belongs to the domain (ADR-0022).
 ///
 /// The posting settings are configuration and need no restart to take effect,
 /// so each call decides between the channels from its own options
@@ -84,7 +84,7 @@ internal sealed class SlackApiClient : ISlackApi
 
     /// <summary>
     /// An incoming webhook takes a JSON body too: the message is
-    /// <c>{"text":"..."}</c> (ADR-0019, C5).
+    /// <c>{"text":"..."}</c> (ADR-0019).
     /// </summary>
     async Task<SentMessage> PostToWebhookAsync(Uri url, string text, CancellationToken ct)
     {
@@ -117,7 +117,7 @@ internal sealed class SlackApiClient : ISlackApi
 
     /// <summary>
     /// chat.postMessage demands a JSON body with the bearer token in the Authorization
-    /// header (ADR-0019, C3, C5) - the body does not carry the token.
+    /// header (ADR-0019) - the body does not carry the token.
     /// </summary>
     async Task<SentMessage> PostWithBotAsync(string token, string channel, string text, CancellationToken ct)
     {
@@ -144,7 +144,7 @@ internal sealed class SlackApiClient : ISlackApi
 
     /// <summary>
     /// The Web API's answer is <c>{ok, error}</c>, and it means failure in the
-    /// body as well as in the status (F3).
+    /// body as well as in the status.
     /// </summary>
     SlackWebApiAnswerWire ReadWebApiAnswer(HttpStatusCode status, byte[] answer, HttpResponseMessage response, string operation)
     {
@@ -179,7 +179,7 @@ internal sealed class SlackApiClient : ISlackApi
     /// the terms the domain works in.
     ///
     /// <para>The response is handed back open, together with its bounded body;
-    /// the caller disposes it (F6).</para>
+    /// the caller disposes it.</para>
     /// </summary>
     async Task<(HttpStatusCode Status, byte[] Answer, HttpResponseMessage Response)> SendAsync(HttpRequestMessage request, Uri address, string operation, CancellationToken ct)
     {
@@ -200,7 +200,7 @@ internal sealed class SlackApiClient : ISlackApi
             // The response is null when the send itself threw, hence the null-conditional.
             response?.Dispose();
 
-            // Whether a message went out is unknown (F6), so the outcome is
+            // Whether a message went out is unknown, so the outcome is
             // reported as uncertain.
             throw new SlackApiException(operation, SlackFailureKind.Uncertain);
         }
@@ -263,7 +263,7 @@ internal sealed class SlackApiClient : ISlackApi
 
     /// <summary>
     /// Retry-After is Slack's "wait this long", on 429s and 503s alike. Both
-    /// forms are honoured (ADR-0017, C5).
+    /// forms are honoured (ADR-0017).
     /// </summary>
     TimeSpan? RetryAfterOf(HttpResponseMessage response)
     {

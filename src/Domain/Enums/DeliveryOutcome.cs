@@ -1,7 +1,7 @@
 namespace Renrelia.Hostpanel.Plugins.Slack.Domain.Enums;
 
 /// <summary>
-/// What became of one delivery (F1).
+/// What became of one delivery.
 /// </summary>
 public enum DeliveryOutcome
 {

@@ -54,7 +54,7 @@ public sealed class SlackClientOptions
     public SlackPostingMode Mode => Destination.Mode;
 
     /// <summary>
-    /// Every value worth masking in an error that names this plugin (F5):
+    /// Every value worth masking in an error that names this plugin:
     /// the webhook's own address, its secret part, and the bot token.
     /// Either posting setting may be unset, in which case its entries are null.
     /// </summary>
