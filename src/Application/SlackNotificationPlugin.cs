@@ -95,7 +95,7 @@ public sealed class SlackNotificationPlugin : IPluginEndpoints, IPluginStatus, I
             _logger.LogWarning("Slack posted nothing for event {EventId}: {Reason}", message.EventId, exception.Message);
             // RetryLater rather than a final failure, so the event waits for configuration. The
             // log carries the event id and reason, not the message.
-            return NotificationDeliveryResult.RetryLater(null, "not_configured");
+            return NotificationDeliveryResult.RetryLater(null, FailureReasons.NotConfigured);
         }
 
         return await notifier.DeliverAsync(message, _store, ct);
@@ -124,7 +124,7 @@ public sealed class SlackNotificationPlugin : IPluginEndpoints, IPluginStatus, I
             catch (InvalidOperationException exception)
             {
                 // 409: the request is well formed, but the plugin is not configured yet.
-                return PluginReply.Problem(409, "not_configured", exception.Message);
+                return PluginReply.Problem(409, FailureReasons.NotConfigured, exception.Message);
             }
 
             var endpoint = new SlackTestMessageEndpoint(notifier, mode);
